@@ -447,10 +447,10 @@ namespace SnapMart
 
                             for (int intCount2 = 0; intCount2 <= intColumnCount - 1; intCount2++)
                             {
-                                // Each value is wrapped in double quotes, but quotes inside the
-                                // value are not doubled. DBNull turns into an empty quoted field
+                                // Each value is wrapped in double quotes, and quotes inside the
+                                // value are doubled. DBNull turns into an empty quoted field
                                 // "".
-                                s = s + @"""" + objRow[intCount2].ToString() + @"""";
+                                s = s + @"""" + objRow[intCount2].ToString().Replace(@"""", @"""""") + @"""";
 
                                 // The check intCount2 >= 0 is always true inside this loop, so
                                 // only the first condition decides where commas go.

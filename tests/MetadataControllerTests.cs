@@ -139,10 +139,10 @@ namespace SnapMart.Tests
             DataTable table = data.Tables.Add();
             table.Columns.Add("Server Name");
             table.Columns.Add("Comments");
-            table.Rows.Add("beta", "the main box");
+            table.Rows.Add("beta", "the \"main\" box");
             table.Rows.Add("O'Neil", DBNull.Value);
 
-            Assert.Equal("\"Server Name\",\"Comments\"\r\n\"beta\",\"the main box\"\r\n\"O'Neil\",\"\"\r\n", _controller.ConvertToCSV(data));
+            Assert.Equal("\"Server Name\",\"Comments\"\r\n\"beta\",\"the \"\"main\"\" box\"\r\n\"O'Neil\",\"\"\r\n", _controller.ConvertToCSV(data));
             Assert.Equal("", _controller.ConvertToCSV(new DataSet()));
         }
     }
