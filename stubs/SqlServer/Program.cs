@@ -128,6 +128,9 @@ namespace SqlServerStandIn
             return message.ToArray();
         }
 
+        /// <summary>
+        /// Read count bytes; false at the end of the stream
+        /// </summary>
         private static bool ReadFully(Stream stream, byte[] buffer, int count)
         {
             for (int read = 0, n; read < count; read += n)
@@ -268,6 +271,9 @@ namespace SqlServerStandIn
             Done(writer, 0x10, affected);
         }
 
+        /// <summary>
+        /// Write a value of a row in the form of its column's type
+        /// </summary>
         private static void WriteValue(BinaryWriter writer, Type type, object value)
         {
             bool isNull = value == null || value is DBNull;
