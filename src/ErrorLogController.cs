@@ -103,9 +103,9 @@ namespace SnapMart
             {
                 SQLDatabaseWrapper sqlDB = new SQLDatabaseWrapper(_connectionString);
                 // Single quotes are removed rather than doubled so each value fits inside its
-                // quoted literal. A missing inner exception is stored as an empty string, not
-                // NULL.
-                sqlDB.ExecuteQuery(string.Format(@"INSERT INTO [dbo].[application_error_log] ([log_message] ,[inner_exception] ,[source] ,[stack_trace] ,[log_date]) VALUES ('{0}' ,'{1}' ,'{2}' ,'{3}' ,GETDATE())", exception.Message.Replace(@"'", @""), exception.InnerException != null ? exception.InnerException.ToString().Replace(@"'", @"") : string.Empty, exception.Source.Replace(@"'", @""), exception.StackTrace.Replace(@"'", @"")));
+                // quoted literal. A missing inner exception, source or stack trace (an exception
+                // that was never thrown) is stored as an empty string, not NULL.
+                sqlDB.ExecuteQuery(string.Format(@"INSERT INTO [dbo].[application_error_log] ([log_message] ,[inner_exception] ,[source] ,[stack_trace] ,[log_date]) VALUES ('{0}' ,'{1}' ,'{2}' ,'{3}' ,GETDATE())", exception.Message.Replace(@"'", @""), exception.InnerException != null ? exception.InnerException.ToString().Replace(@"'", @"") : string.Empty, exception.Source?.Replace(@"'", @""), exception.StackTrace?.Replace(@"'", @"")));
             }
             catch (Exception ex)
             {
